@@ -45,7 +45,7 @@ namespace LastWar.Collector
         /// with the number of columns. T does not re-read the preference on each call, so text
         /// built after a language change keeps the old language until Sync runs again.
         /// </summary>
-        public static void Sync() => Lang = Math.Clamp(Collector.Alarms.AlarmPrefs.Lang, 0, 5);
+        public static void Sync() => Lang = Math.Clamp(Alarms.AlarmPrefs.Lang, 0, 5);
 
         /// <summary>
         /// Looks up the key and returns the entry at position Lang. With Lang = 1, T("on") returns

@@ -275,7 +275,7 @@ public sealed class MapListActivity : Android.App.Activity
         new Android.App.AlertDialog.Builder(this)
             .SetTitle(Loc.T("mlClrTitle"))
             .SetMessage(Loc.F("mlClrMsgFmt", KindChipLabel(_kind)))
-            .SetPositiveButton(Loc.T(""), (_, _) => { MapList.ClearKind(_kind); Refresh(); Toast.MakeText(this, Loc.T(""), ToastLength.Short)?.Show(); })
+            .SetPositiveButton(Loc.T("mlClrOk"), (_, _) => { MapList.ClearKind(_kind); Refresh(); Toast.MakeText(this, Loc.T("mlClrDone"), ToastLength.Short)?.Show(); })
             .SetNegativeButton(Loc.T("cancel"), (System.EventHandler<DialogClickEventArgs>?)null)
             .Show();
     }

@@ -28,6 +28,9 @@ public static class AlarmEngine
     public static int MyServer => _myServer;
     public static string? MyAbbr => _myAbbr;
 
+    /// <summary>번들 데이터 파일의 asset 경로 (Assets/data/ 아래).</summary>
+    public static string DataAsset(string name) => "data/" + name;
+
     // ── 보물 ──
     const long TreasurePointType = 21;       // 보물 포인트 유형
     static readonly HashSet<long> _treasureExcludeCfg = new();        // 배제할 cfg (빈 set = 필터 없음)
