@@ -245,6 +245,7 @@ public sealed class SocksRelay {
             var key = clientEp.ToString() + "→" + dstEp;
             var session = sessions.GetOrAdd(key, k => {
                 var sock = new Socket(dstEp.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
+                sock.Bind(new IPEndPoint(dstEp.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0));
                 try { _protect(sock); } catch { }
                 var created = new UdpSession { Up = sock, Client = clientEp, Dst = dstEp };
                 // The reply loop starts with the session and removes it itself once it ends.
