@@ -12,7 +12,8 @@ namespace LastWar.Collector.Api;
 
 public static class Updater
 {
-    const string FeedUrl = "https://api.mapservice.example/app/latest.json";
+    // Internal so the tests can point it at a local feed.
+    internal static string FeedUrl = "https://api.mapservice.example/app/latest.json";
     static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(5) };
 
     public sealed class UpdateInfo

@@ -10,9 +10,13 @@ var app = typeof(LastWar.Collector.MainActivity).Assembly;
 var dataDir = args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "lastwar-device");
 Device.Quiet = Environment.GetEnvironmentVariable("DEVICE_LOG") == null;
 Device.Install(dataDir, AppContext.BaseDirectory, app);
+// The device's own settings survive a restart of the app.
+var settingsFile = Path.Combine(dataDir, "device-settings.txt");
+if (File.Exists(settingsFile)) foreach (var s in File.ReadAllLines(settingsFile)) Set(s.Split(' '));
 Console.WriteLine($"installed {Device.PackageName} {Device.VersionName} ({Device.VersionCode}) data={Device.DataDir}");
 var launcher = app.GetTypes().First(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
 Device.Launch(launcher);
+Device.Settle();
 int seenToasts = 0, seenUrls = 0, seenScreens = 0;
 Print();
 
@@ -54,20 +58,8 @@ bool Run(string cmd, string arg)
                     Android.Media.RingtoneManager.GetDefaultUri(Android.Media.RingtoneType.Notification));
             return Device.AnswerResult(cmd == "allow", data);
         case "set":
-            var kv = arg.Split(' ');
-            if (kv.Length != 2) return false;
-            bool on = kv[1] == "on";
-            switch (kv[0])
-            {
-                case "overlay": Device.CanDrawOverlays = on; break;
-                case "battery": Device.IgnoringBatteryOptimizations = on; break;
-                case "installs": Device.CanRequestPackageInstalls = on; break;
-                case "accessibility":
-                    var svc = app.GetTypes().First(t => typeof(Android.AccessibilityServices.AccessibilityService).IsAssignableFrom(t));
-                    Device.RunOnMain(() => { if (on) AccessibilityBinding.Bind(svc); else AccessibilityBinding.Unbind(); });
-                    break;
-                default: return false;
-            }
+            if (!Set(arg.Split(' '))) return false;
+            File.AppendAllLines(settingsFile, new[] { arg });
             Device.ReturnToApp();
             return true;
         case "start":
@@ -85,17 +77,35 @@ bool Run(string cmd, string arg)
     return false;
 }
 
+bool Set(string[] kv)
+{
+    if (kv.Length != 2) return false;
+    bool on = kv[1] == "on";
+    switch (kv[0])
+    {
+        case "overlay": Device.CanDrawOverlays = on; break;
+        case "battery": Device.IgnoringBatteryOptimizations = on; break;
+        case "installs": Device.CanRequestPackageInstalls = on; break;
+        case "accessibility":
+            var svc = app.GetTypes().First(t => typeof(Android.AccessibilityServices.AccessibilityService).IsAssignableFrom(t));
+            Device.RunOnMain(() => { if (on) AccessibilityBinding.Bind(svc); else AccessibilityBinding.Unbind(); });
+            break;
+        default: return false;
+    }
+    return true;
+}
+
 // A dialog button or item with that text.
 bool Dialog(string text)
 {
-    if (Device.Dialogs.Count == 0) return false;
-    var d = Device.Dialogs[^1];
-    foreach (var (which, label) in d.Buttons)
-        if (label == text) { Device.RunOnMain(() => d.ClickButton(which)); return true; }
-    int idx = Array.IndexOf(d.Items ?? Array.Empty<string>(), text);
-    if (idx < 0) return false;
-    Device.RunOnMain(() => d.ClickItem(idx));
-    return true;
+    foreach (var d in Device.Dialogs.AsEnumerable().Reverse().ToArray())
+    {
+        foreach (var (which, label) in d.Buttons)
+            if (label == text) { Device.RunOnMain(() => d.ClickButton(which)); return true; }
+        int idx = Array.IndexOf(d.Items ?? Array.Empty<string>(), text);
+        if (idx >= 0) { Device.RunOnMain(() => d.ClickItem(idx)); return true; }
+    }
+    return false;
 }
 
 bool OnView(string text, Func<View, View?> act)
