@@ -141,6 +141,47 @@ public class AuthUpdateTests
         Assert.Equal(4, api.Requests.Count);
     }
 
+    static void Call(string method, params object[] args) =>
+        typeof(Push).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args);
+
+    static Dictionary<string, object> D(params (string K, object V)[] kv) => kv.ToDictionary(x => x.K, x => x.V);
+
+    [Fact]
+    public async Task Push_KillsPlayerChampionThrone_PostWithToken_SelfProfileOnlyUpdatesDev()
+    {
+        TestDevice.Install();
+        using (var signIn = SignIn(expire: false)) Assert.Equal(0, await Auth.RunAsync(signIn.Base, "https://web.example", "en", (_, _) => { }));
+        using var api = new Fake((_, _) => (200, "{}"));
+        Push.ConfigureLive(api.Base, 10);
+        int changed = 0;
+        Action onChange = () => changed++;
+        Dev.Changed += onChange;
+        try
+        {
+            // type 7 is no power ranking, but its rows carry kills
+            OnRank(D(("serverId", 920L), ("type", 7L), ("serverRanking", new List<object> { D(("name", "K"), ("armyKill", 55L), ("uid", "k1")) })));
+            Call("OnUserInfo", D(("uid", "p9"), ("name", "Bo"), ("serverId", 920L)));
+            Call("OnUserInfo", D(("uid", "me"), ("name", "Me"), ("serverId", 920L), ("abbr", "ABC"), ("powerDetail", 1L)));
+            Call("OnChampionActivity", D(("tableId", 77L), ("stageId", 2L), ("serverList", new List<object> { 920L, 921L }), ("beginTime", 100L)));
+            Call("OnChampionGroup", D(("self", D(("uid", "a"), ("rank", 1L))), ("rank", new List<object> { D(("uid", "b"), ("rank", 2L)) })));
+            typeof(Push).GetField("_throneSched", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null,
+                D(("cfgId", 5L), ("curRound", 1L), ("initServerGroup", D(("group", D(("a", new List<object> { 920L }), ("b", new List<object> { 921L })))))));
+            typeof(Push).GetField("_throneRound", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null,
+                D(("serverKing", D(("920", D(("uid", "king"), ("name", "Rex")))))));
+            Call("TrySaveThrone");
+
+            Assert.True(Until(() => api.Requests.Count == 5));
+            Assert.Equal(new[] { "/api/champion/activity", "/api/champion/group", "/api/report/player", "/api/snapshots/army-kill", "/api/throne/schedule" },
+                api.Requests.Select(r => r.Path).OrderBy(p => p, StringComparer.Ordinal));
+            Assert.All(api.Requests, r => Assert.Equal("Bearer tok-1", r.Auth));
+            Assert.Contains("\"tableId\":77", api.Requests.Single(r => r.Path == "/api/champion/group").Body);
+            Assert.Contains("\"name\":\"Rex\"", api.Requests.Single(r => r.Path == "/api/throne/schedule").Body);
+            Assert.Equal(Loc.T("myChar") + ": [ABC] Me · #920", Dev.ProfileLine());
+            Assert.Equal(1, changed);
+        }
+        finally { Dev.Changed -= onChange; }
+    }
+
     [Fact]
     public async Task Update_CheckNewerOlderUnreachable_DownloadProgress_InstallOpensConfirmation()
     {
