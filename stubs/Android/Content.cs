@@ -6,7 +6,7 @@ namespace Android.Content
 
     public enum FileCreationMode { Private = 0 }
 
-    [Flags] public enum ActivityFlags { NewTask = 0x10000000, ClearTop = 0x04000000 }
+    [Flags] public enum ActivityFlags { NewTask = 0x10000000 }
 
     /// <summary>The app's view of the device: services, folders, preferences, and starting other parts.</summary>
     public abstract class Context : Java.Lang.Object
@@ -71,7 +71,6 @@ namespace Android.Content
         public Intent PutExtra(string name, Java.Lang.Object? value) { _extras[name] = value; return this; }
         internal void SetExtra(string name, object? value) => _extras[name] = value;
         public int GetIntExtra(string name, int defaultValue) => _extras.TryGetValue(name, out var v) && v is int i ? i : defaultValue;
-        public string? GetStringExtra(string name) => _extras.TryGetValue(name, out var v) ? v as string : null;
         public Java.Lang.Object? GetParcelableExtra(string name) => _extras.TryGetValue(name, out var v) ? v as Java.Lang.Object : null;
         public override string ToString() => Component?.Name ?? (Action + (Data != null ? " " + Data : ""));
     }
@@ -194,8 +193,6 @@ namespace Android.Content.Res
     public sealed class DisplayMetrics : Java.Lang.Object
     {
         public float Density { get; init; } = 2.75f;
-        public int WidthPixels => Android.Runtime.Device.ScreenWidth;
-        public int HeightPixels => Android.Runtime.Device.ScreenHeight;
     }
 
     public sealed class Resources : Java.Lang.Object

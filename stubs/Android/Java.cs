@@ -23,11 +23,7 @@ namespace Java.IO
         public File(File parent, string name) : this(System.IO.Path.Combine(parent.AbsolutePath, name)) { }
         public string AbsolutePath { get; }
         public string Path => AbsolutePath;
-        public string Name => System.IO.Path.GetFileName(AbsolutePath);
-        public bool Exists() => System.IO.File.Exists(AbsolutePath) || Directory.Exists(AbsolutePath);
         public bool Mkdirs() { Directory.CreateDirectory(AbsolutePath); return true; }
-        public bool Delete() { if (!System.IO.File.Exists(AbsolutePath)) return false; System.IO.File.Delete(AbsolutePath); return true; }
-        public long Length() => System.IO.File.Exists(AbsolutePath) ? new FileInfo(AbsolutePath).Length : 0;
         public override string ToString() => AbsolutePath;
     }
 }

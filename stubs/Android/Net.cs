@@ -10,7 +10,6 @@ namespace Android.Net
         readonly string _s;
         Uri(string s) { _s = s; }
         public static Uri Parse(string? uriString) => new(uriString ?? "");
-        public string? Scheme => _s.Contains(':') ? _s[.._s.IndexOf(':')] : null;
         public override string ToString() => _s;
     }
 

@@ -89,7 +89,7 @@ namespace Android.OS
         public string? GetCharSequence(string key) => GetString(key);
     }
 
-    public enum BuildVersionCodes { O = 26, P = 28, Q = 29, R = 30, S = 31, Tiramisu = 33, UpsideDownCake = 34 }
+    public enum BuildVersionCodes { O = 26, S = 31 }
 
     public static class Build
     {
@@ -106,8 +106,7 @@ namespace Android.OS
         public ParcelFileDescriptor(Stream stream, int fd) { _stream = stream; Fd = fd; }
         public int Fd { get; }
         public Stream Stream => _stream;
-        public bool Closed { get; private set; }
-        public void Close() { Closed = true; _stream.Dispose(); }
+        public void Close() => _stream.Dispose();
     }
 
     public sealed class PowerManager : Java.Lang.Object
