@@ -42,9 +42,9 @@ public static class Notifier
             c.EnableVibration(false);
             nm.CreateNotificationChannel(c);
         }
-        Ch(ChTreasure, "");
-        Ch(ChGift, "");
-        Ch(ChShield, "");
+        Ch(ChTreasure, Loc.T("alTreasure"));
+        Ch(ChGift, Loc.T("alGift"));
+        Ch(ChShield, Loc.T("alShield"));
         try { nm.DeleteNotificationChannel(ChAttackOld); } catch { }
     }
 

@@ -147,8 +147,8 @@ namespace LastWar.Collector.Sfs
                     foreach (var x in e) { if (!f2) sb.Append(','); f2 = false; Write(sb, x, ind, d + 1); }
                     sb.Append(']');
                     break;
-                // Numbers use their default ToString form.
-                default: sb.Append(v.ToString()); break; // 숫자
+                // Numbers are written in the invariant culture, whatever the device's language.
+                default: sb.Append(Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture)); break; // 숫자
             }
         }
 

@@ -1,7 +1,9 @@
 // Collection job: SOCKS5 relay (CONNECT with the s2c tap, UDP ASSOCIATE), SFS2X framing, the collector engine and the VPN service's start paths.
 using System.Net;
 using System.Net.Sockets;
+using System.Globalization;
 using System.Text;
+using System.Text.Json;
 using Android.Content;
 using Android.Runtime;
 using LastWar.Collector.Collector;
@@ -26,7 +28,7 @@ public sealed class CollectionTests : IDisposable
 
     // ── encoders mirroring what SfsReader, Sfs2xFramer and Pb read ──
 
-    // SFSObject: string 8, int 4, long 5, byte[] 10 (bytes), object[] 17 (tagged elements), dictionary 18.
+    // SFSObject: string 8, int 4, long 5, double 7, byte[] 10 (bytes), object[] 17 (tagged elements), dictionary 18.
     static void Val(MemoryStream m, object v)
     {
         switch (v)
@@ -34,6 +36,7 @@ public sealed class CollectionTests : IDisposable
             case string s: { var b = Encoding.UTF8.GetBytes(s); m.WriteByte(8); U16(m, b.Length); m.Write(b); break; }
             case int i: m.WriteByte(4); Be(m, i, 4); break;
             case long l: m.WriteByte(5); Be(m, l, 8); break;
+            case double d: m.WriteByte(7); Be(m, BitConverter.DoubleToInt64Bits(d), 8); break;
             case byte[] b: m.WriteByte(10); Be(m, b.Length, 4); m.Write(b); break;
             case object[] a: m.WriteByte(17); U16(m, a.Length); foreach (var x in a) Val(m, x); break;
             case Dictionary<string, object> d:
@@ -200,6 +203,25 @@ public sealed class CollectionTests : IDisposable
         Assert.Equal(3, CollectorEngine.TotalFrames - before);
         // Only the last frame reached the lists: the encrypted one was skipped, the bad tag 19 dropped.
         Assert.Equal(4, Assert.Single(MapList.Snapshot(MapKind.Mission)).Level);
+    }
+
+    [Theory]
+    [InlineData("ar-SA")]
+    [InlineData("de-DE")]
+    public void Dump_IsJson_InCommaDecimalCultures(string culture)
+    {
+        var dump = Directory.CreateTempSubdirectory("lwdump").FullName;
+        var was = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo(culture);
+        try
+        {
+            CollectorEngine.DumpDir = dump;
+            var f = Frame(Msg("push.test.double", new Dictionary<string, object> { ["y"] = 2.5 }));
+            new Sfs2xStreamDecoder(CollectorEngine.Emit).Feed(f, f.Length);
+            using var json = JsonDocument.Parse(File.ReadAllText(Path.Combine(dump, "push.test.double.json")));
+            Assert.Equal(2.5, json.RootElement.GetProperty("y").GetDouble());
+        }
+        finally { CultureInfo.CurrentCulture = was; Directory.Delete(dump, true); }
     }
 
     [Fact]
