@@ -17,7 +17,8 @@ Console.WriteLine($"installed {Device.PackageName} {Device.VersionName} ({Device
 var launcher = app.GetTypes().First(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
 Device.Launch(launcher);
 Device.Settle();
-int seenToasts = 0, seenUrls = 0, seenScreens = 0;
+int seenToasts = 0, seenUrls = 0, seenScreens = 0, seenTaps = 0, seenTyped = 0, seenSounds = 0, seenVibrations = 0;
+string? seenClip = null;
 Print();
 
 string? line;
@@ -45,7 +46,8 @@ bool Run(string cmd, string arg)
             return parts.Length == 2 && OnView(parts[1], v => v.Swipe(parts[0] == "left" ? -400 : 400));
         case "slide":
             var sp = arg.Split(' ', 2);
-            var bar = Views().SkipWhile(v => !Shows(v, sp.Length > 1 ? sp[1] : "")).OfType<SeekBar>().FirstOrDefault();
+            var label = Find(sp.Length > 1 ? sp[1] : "");
+            var bar = Views().SkipWhile(v => v != label).OfType<SeekBar>().FirstOrDefault();
             if (bar == null || !int.TryParse(sp[0], out var n)) return false;
             Device.RunOnMain(() => bar.SetProgressFromUser(n));
             return true;
@@ -53,9 +55,10 @@ bool Run(string cmd, string arg)
         case "allow": case "deny":
             var screen = Device.Pending.Count > 0 ? Device.Pending[^1].Screen : null;
             Intent? data = null;
+            // `allow URI` picks that sound; plain `allow` the default one.
             if (screen?.Action == Android.Media.RingtoneManager.ActionRingtonePicker)
-                data = new Intent().PutExtra(Android.Media.RingtoneManager.ExtraRingtonePickedUri,
-                    Android.Media.RingtoneManager.GetDefaultUri(Android.Media.RingtoneType.Notification));
+                data = new Intent().PutExtra(Android.Media.RingtoneManager.ExtraRingtonePickedUri, arg.Length > 0
+                    ? Android.Net.Uri.Parse(arg) : Android.Media.RingtoneManager.GetDefaultUri(Android.Media.RingtoneType.Notification));
             return Device.AnswerResult(cmd == "allow", data);
         case "set":
             if (!Set(arg.Split(' '))) return false;
@@ -110,11 +113,14 @@ bool Dialog(string text)
 
 bool OnView(string text, Func<View, View?> act)
 {
-    var v = Views().FirstOrDefault(x => Shows(x, text));
+    var v = Find(text);
     if (v == null) return false;
     Device.RunOnMain(() => act(v));
     return true;
 }
+
+// The first view whose text is exactly that text, else the first whose text contains it.
+static View? Find(string text) => Views().FirstOrDefault(x => x is TextView t && t.Text == text) ?? Views().FirstOrDefault(x => Shows(x, text));
 
 static bool Shows(View v, string text) => v is TextView t && (t.Text == text || text.Length > 0 && t.Text.Contains(text));
 
@@ -143,6 +149,11 @@ void Print()
     lock (Device.Notifications) foreach (var (id, n) in Device.Notifications) Console.WriteLine($"[notification {id}] {n}");
     for (; seenUrls < Device.OpenedUrls.Count; seenUrls++) Console.WriteLine("[browser] " + Device.OpenedUrls[seenUrls]);
     for (; seenScreens < Device.SystemScreens.Count; seenScreens++) Console.WriteLine("[system screen] " + Device.SystemScreens[seenScreens]);
+    lock (Device.Taps) for (; seenTaps < Device.Taps.Count; seenTaps++) Console.WriteLine($"[tap] {Device.Taps[seenTaps].X:0}, {Device.Taps[seenTaps].Y:0}");
+    lock (Device.TypedTexts) for (; seenTyped < Device.TypedTexts.Count; seenTyped++) Console.WriteLine("[typed] " + Device.TypedTexts[seenTyped]);
+    if (Device.ClipText != seenClip) Console.WriteLine("[clipboard] " + (seenClip = Device.ClipText));
+    lock (Device.Sounds) for (; seenSounds < Device.Sounds.Count; seenSounds++) Console.WriteLine($"[sound] {Device.Sounds[seenSounds].Uri} volume {Device.Sounds[seenSounds].Volume * 100:0}%");
+    for (; seenVibrations < Device.Vibrations; seenVibrations++) Console.WriteLine("[vibrate]");
     if (Android.OS.Looper.LastError is { } e) { Console.WriteLine("[crash] " + e.Message); Android.OS.Looper.LastError = null; }
 }
 
