@@ -48,6 +48,7 @@ public sealed class MapListActivity : Android.App.Activity
     readonly List<(TextView v, string key)> _subChips = new();
     TextView _empty = null!;
     Handler? _timer;
+    string? _revealed;   // 스와이프로 삭제 버튼을 연 행(Kind:Key) — 주기 갱신 후에도 유지
 
     int Dp(int v) => (int)(v * Resources!.DisplayMetrics!.Density);
 
@@ -334,7 +335,7 @@ public sealed class MapListActivity : Android.App.Activity
         del.SetTextColor(Color.White);
         del.Background = Round(Red, 12);
         del.SetPadding(Dp(18), 0, Dp(18), 0);
-        del.Visibility = ViewStates.Gone;
+        del.Visibility = _revealed == it.Kind + ":" + it.Key ? ViewStates.Visible : ViewStates.Gone;
         var dlp = new LinearLayout.LayoutParams(-2, -1) { LeftMargin = Dp(8) };
         del.LayoutParameters = dlp;
         del.Click += (_, _) => DoDelete(it);
@@ -345,8 +346,8 @@ public sealed class MapListActivity : Android.App.Activity
         var gd = new Android.Views.GestureDetector(this, new RowGestures(
             onTap: () => CopyCoord(it),
             onLongPress: () => DoDelete(it),
-            onSwipeLeft: () => del.Visibility = ViewStates.Visible,
-            onSwipeRight: () => del.Visibility = ViewStates.Gone));
+            onSwipeLeft: () => { del.Visibility = ViewStates.Visible; _revealed = it.Kind + ":" + it.Key; },
+            onSwipeRight: () => { del.Visibility = ViewStates.Gone; _revealed = null; }));
         row.Touch += (_, e) => e.Handled = gd.OnTouchEvent(e.Event!);
 
         return wrap;

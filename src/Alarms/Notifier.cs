@@ -63,7 +63,7 @@ public static class Notifier
         {
             if (_ctx != null)
             {
-                var b = new Notification.Builder(_ctx, ChannelOf(type))
+                var b = ((int)Android.OS.Build.VERSION.SdkInt >= 26 ? new Notification.Builder(_ctx, ChannelOf(type)) : new Notification.Builder(_ctx))
                     .SetContentTitle(title)
                     .SetContentText(text)
                     .SetStyle(new Notification.BigTextStyle().BigText(text))

@@ -76,7 +76,8 @@ namespace LastWar.Collector.Services
                 // Android S and later require an explicit mutability flag on PendingIntents.
                 if (Build.VERSION.SdkInt >= BuildVersionCodes.S) flags |= Android.App.PendingIntentFlags.Immutable;
                 var pi = Android.App.PendingIntent.GetActivity(ctx, 0, open, flags);
-                var n = new Android.App.Notification.Builder(ctx, ChannelId)
+                // The channel-id constructor exists only from Android O.
+                var n = (Build.VERSION.SdkInt >= BuildVersionCodes.O ? new Android.App.Notification.Builder(ctx, ChannelId) : new Android.App.Notification.Builder(ctx))
                     .SetContentTitle(Loc.T("svcTitle"))
                     .SetContentText(Loc.T("bootResumeText"))
                     .SetSmallIcon(17301591)
@@ -86,7 +87,10 @@ namespace LastWar.Collector.Services
                 // A fixed id, so repeated boots replace the notification rather than stacking it.
                 nm.Notify(1001, n);
             }
-            catch { }
+            catch (System.Exception ex)
+            {
+                Android.Util.Log.Warn(TAG, "boot notify: " + ex.Message);
+            }
         }
     }
 }

@@ -98,6 +98,9 @@ namespace LastWar.Collector.Services
                 return StartCommandResult.NotSticky;
             }
 
+            // A repeated start first releases what the running one holds (tun, relay, bridge), so
+            // the new relay can bind its port again.
+            Teardown();
             // Null means every MTU and IPv6 combination failed to establish.
             _tun = BuildTun();
             if (_tun == null)
@@ -362,7 +365,7 @@ namespace LastWar.Collector.Services
 
         private Notification BuildNotif(string text)
         {
-            var b = new Notification.Builder(this, ChannelId)
+            var b = (Build.VERSION.SdkInt >= BuildVersionCodes.O ? new Notification.Builder(this, ChannelId) : new Notification.Builder(this))
                 .SetContentTitle(Loc.T("svcTitle"))
                 .SetContentText(text)
                 .SetStyle(new Notification.BigTextStyle().BigText(text)) // 진단 문구 전체 표시

@@ -53,4 +53,17 @@ public class DeviceTests
         Assert.False(LwVpnService.Running);
         Assert.Empty(Device.Notifications);
     }
+
+    // Behind the integrity check: the notification the receiver posts when VPN consent is still needed.
+    [Theory]
+    [InlineData(25)]
+    [InlineData(34)]
+    public void Boot_ResumeNotification_IsShownBelowAndFromAndroidO(int sdk)
+    {
+        TestDevice.Install();
+        Device.SdkInt = sdk;
+        try { typeof(BootReceiver).GetMethod("NotifyResume", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.Invoke(null, new object[] { Device.App }); }
+        finally { Device.SdkInt = 34; }
+        Assert.Equal(Loc.T("bootResumeText"), Device.Notifications[1001].Text);
+    }
 }
