@@ -68,9 +68,9 @@ public static class AlarmEngine
     // 일반 순위 목록에는 다른 사람이 많아 오인하지 않게 selfRanking 필드가 있을 때만 처리.
     static void TrackSelfFromRank(IDictionary<string, object?> p)
     {
-        // L returns -1 for a missing key, so a payload without type is rejected here.
-        if ((int)L(p, "type") != 13) return;
-        int self = (int)L(p, "selfRanking");
+        // LongAt returns -1 for a missing key, so a payload without type is rejected here.
+        if ((int)LongAt(p, "type") != 13) return;
+        int self = (int)LongAt(p, "selfRanking");
         if (self < 1) return;
         var rows = Get(p, "serverRanking") as List<object?>;
         // selfRanking is 1-based: a value of 3 takes rows[2], and a value past the end of the list
@@ -79,7 +79,7 @@ public static class AlarmEngine
         if (rows[self - 1] is not IDictionary<string, object?> row) return;
         var uid = Get(row, "uid") as string;
         if (!string.IsNullOrEmpty(uid)) _myUid = uid;
-        int sv = (int)L(p, "serverId");
+        int sv = (int)LongAt(p, "serverId");
         if (sv > 0) _myServer = sv;
         var abbrR = Get(row, "abbr") as string;          // 해당 행의 연맹 약칭 — 발신자 약칭 대조에 씀
         if (!string.IsNullOrEmpty(abbrR) && abbrR != _myAbbr)
@@ -106,7 +106,7 @@ public static class AlarmEngine
             Android.Util.Log.Info(TAG, "내 연맹 약칭 인식 — [" + _myAbbr + "]");
             EventFeed.Add(EventFeed.Kind.Info, "내 연맹 [" + _myAbbr + "] 인식");
         }
-        int sv = (int)L(p, "serverId");
+        int sv = (int)LongAt(p, "serverId");
         // Server is only logged and announced when it changes, so repeated profile loads stay
         // quiet.
         if (sv > 0 && sv != _myServer) { _myServer = sv; Android.Util.Log.Info(TAG, $"self 인식 — server={_myServer} uid={_myUid}"); EventFeed.Add(EventFeed.Kind.Info, $"내 서버 {_myServer} 인식"); }
@@ -127,7 +127,7 @@ public static class AlarmEngine
             if (sid == null) continue;
             // Every positive id overwrites the last one, so entries with serverId 5 then 7 leave 7
             // as the viewed server.
-            int v = (int)L2(sid);
+            int v = (int)AsLong(sid);
             if (v > 0) _viewServer = v;
         }
     }
@@ -136,8 +136,8 @@ public static class AlarmEngine
     // 우리 서버 것만 처리한다.
     static void TrackTreasuresPush(IDictionary<string, object?> pd)
     {
-        // sid wins over serverId, and either may be a number or a numeric string, which L2 parses.
-        long sid = Get(pd, "sid") is { } s ? L2(s) : Get(pd, "serverId") is { } s2 ? L2(s2) : -1L;
+        // sid wins over serverId, and either may be a number or a numeric string, which AsLong parses.
+        long sid = Get(pd, "sid") is { } s ? AsLong(s) : Get(pd, "serverId") is { } s2 ? AsLong(s2) : -1L;
         int server = sid > 0 ? (int)sid : _viewServer;
         // The point passes when own server is still unknown, or when the push names no server and
         // no viewed server is known yet.
@@ -157,7 +157,7 @@ public static class AlarmEngine
             if (sa is not IDictionary<string, object?> so) continue;
             if (Get(so, "points") is not List<object?> points) continue;
             // An entry without serverId gets 0, which passes the server filter.
-            int serverId = Get(so, "serverId") is { } sid ? (int)L2(sid) : 0;
+            int serverId = Get(so, "serverId") is { } sid ? (int)AsLong(sid) : 0;
             if (_myServer > 0 && serverId > 0 && serverId != _myServer) continue;
             foreach (var pe in points) HandleTreasurePoint(pe, remove: false);
         }
@@ -259,7 +259,7 @@ public static class AlarmEngine
     static void TrackShieldInfo(IDictionary<string, object?> pd)
     {
         if (Get(pd, "shieldInfo") is not IDictionary<string, object?> si) return;
-        long exp = L(si, "expireTime");
+        long exp = LongAt(si, "expireTime");
         // A new expiry clears the fired set so every threshold can alert again; a repeated value
         // keeps it, and a missing expireTime stores -1, which the tick ignores.
         lock (_shieldLock) { if (exp != _shieldExpireMs) { _shieldExpireMs = exp; _shieldFired.Clear(); } }   // 갱신 시 리셋
@@ -305,10 +305,10 @@ public static class AlarmEngine
     }
 
     static object? Get(IDictionary<string, object?> d, string k) => d.TryGetValue(k, out var v) ? v : null;
-    static long L(IDictionary<string, object?> d, string k) => d.TryGetValue(k, out var v) ? L2(v) : -1;
+    static long LongAt(IDictionary<string, object?> d, string k) => d.TryGetValue(k, out var v) ? AsLong(v) : -1;
     /// <summary>
     /// Integer types are widened to long and numeric strings are parsed; anything else, including
     /// null, becomes -1, the same value used for a missing key.
     /// </summary>
-    static long L2(object? o) => o switch { long l => l, int i => i, short sh => sh, sbyte sb => sb, byte by => by, ushort us => us, uint ui => ui, ulong ul => (long)ul, string str when long.TryParse(str, out var r) => r, _ => -1 };
+    static long AsLong(object? o) => o switch { long l => l, int i => i, short sh => sh, sbyte sb => sb, byte by => by, ushort us => us, uint ui => ui, ulong ul => (long)ul, string str when long.TryParse(str, out var r) => r, _ => -1 };
 }

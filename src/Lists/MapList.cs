@@ -423,7 +423,7 @@ namespace LastWar.Collector.Lists
                 if (!(g is IDictionary<string, object> grp)) continue;
                 // A missing serverId gives server 0, so those entries are keyed by the bare
                 // position key.
-                var sid = Get(grp, "serverId"); int srv = sid != null ? (int)L(sid) : 0;
+                var sid = Get(grp, "serverId"); int srv = sid != null ? (int)AsLong(sid) : 0;
                 if (!(Get(grp, "points") is List<object> pts)) continue;
                 foreach (var p in pts)
                 {
@@ -470,7 +470,7 @@ namespace LastWar.Collector.Lists
             foreach (var g in groups)
             {
                 if (!(g is IDictionary<string, object> grp)) continue;
-                var sid = Get(grp, "serverId"); int srv = sid != null ? (int)L(sid) : 0;
+                var sid = Get(grp, "serverId"); int srv = sid != null ? (int)AsLong(sid) : 0;
                 if (!(Get(grp, "points") is List<object> pts)) continue;
                 foreach (var p in pts)
                 {
@@ -518,7 +518,7 @@ namespace LastWar.Collector.Lists
             {
                 if (!(g is IDictionary<string, object> grp)) continue;
                 var sid = Get(grp, "serverId");
-                int mSrv = sid != null ? (int)L(sid) : 0;
+                int mSrv = sid != null ? (int)AsLong(sid) : 0;
                 if (!(Get(grp, "points") is List<object> pts)) continue;
                 foreach (var p in pts)
                 {
@@ -562,7 +562,7 @@ namespace LastWar.Collector.Lists
             foreach (var g in groups)
             {
                 if (!(g is IDictionary<string, object> grp)) continue;
-                var sid = Get(grp, "serverId"); int mapSrv = sid != null ? (int)L(sid) : 0;
+                var sid = Get(grp, "serverId"); int mapSrv = sid != null ? (int)AsLong(sid) : 0;
                 // Tiles are skipped only when both our server and the packet's server are known
                 // and they differ. If either is 0, everything is kept.
                 if (mine > 0 && mapSrv > 0 && mapSrv != mine) continue;   // 현재 서버만 — 다른 서버 타일 무시
@@ -611,10 +611,10 @@ namespace LastWar.Collector.Lists
             if (uid.Length == 0) return;
             string name = Get(pd, "name") as string ?? "";
             string abbr = Get(pd, "afn") as string ?? "";
-            // L returns -1 for a missing value, so a packet without pointId is dropped here.
-            long pt = L(Get(pd, "pointId"));
+            // AsLong returns -1 for a missing value, so a packet without pointId is dropped here.
+            long pt = AsLong(Get(pd, "pointId"));
             if (pt <= 0) return;   // 좌표(pointId)가 없으면 (0,0)에 잘못 찍히므로 건너뜀
-            long pw = L(Get(pd, "power"));   // 전투력 없으면 표시 생략
+            long pw = AsLong(Get(pd, "power"));   // 전투력 없으면 표시 생략
             if (IsRemoved(MapKind.Watch, uid)) return;
             _watches[uid] = new MapItem
             {
@@ -648,12 +648,12 @@ namespace LastWar.Collector.Lists
             bool anyPt = false;
             foreach (var (msSrv, m) in found)
             {
-                var cfg = L(Get(m, "monsterId"));
+                var cfg = AsLong(Get(m, "monsterId"));
                 var tp = Get(m, "targetPos");
-                long target = tp != null ? L(tp) : -1;                       // 도착지
+                long target = tp != null ? AsLong(tp) : -1;                       // 도착지
                 // A missing or non-positive targetPos falls back to startPos. If neither is
                 // positive, the march is ignored.
-                if (target <= 0) { var sp = Get(m, "startPos"); if (sp != null) target = L(sp); }
+                if (target <= 0) { var sp = Get(m, "startPos"); if (sp != null) target = AsLong(sp); }
                 if (target <= 0) continue;
                 // 다른 서버의 좀비 패킷 무시 — serverId가 0(해석 실패)이면 필터 생략
                 if (mine > 0 && msSrv > 0 && msSrv != mine) continue;
@@ -702,8 +702,8 @@ namespace LastWar.Collector.Lists
             if (o is IDictionary<string, object> d)
             {
                 var sidv = Get(d, "serverId");
-                if (sidv != null) { int sv = (int)L(sidv); if (sv > 0) srv = sv; }
-                else { var srvv = Get(d, "server"); if (srvv != null) { int sv2 = (int)L(srvv); if (sv2 > 0) srv = sv2; } }
+                if (sidv != null) { int sv = (int)AsLong(sidv); if (sv > 0) srv = sv; }
+                else { var srvv = Get(d, "server"); if (srvv != null) { int sv2 = (int)AsLong(srvv); if (sv2 > 0) srv = sv2; } }
                 // A monster dictionary is still searched recursively, so monster objects nested
                 // inside it are collected too.
                 if (d.ContainsKey("monsterId")) outp.Add((srv, d));
@@ -720,7 +720,7 @@ namespace LastWar.Collector.Lists
         /// Accepts the integer types and numeric strings that the decoded dictionaries may contain.
         /// Anything else, including null, gives -1, which callers treat as missing.
         /// </summary>
-        static long L(object o) => o switch { long l => l, int i => i, short s => s, sbyte s => s, byte b => b, ushort u => u, uint u => u, ulong u => (long)u, string str when long.TryParse(str, out var x) => x, _ => -1 };
+        static long AsLong(object o) => o switch { long l => l, int i => i, short s => s, sbyte s => s, byte b => b, ushort u => u, uint u => u, ulong u => (long)u, string str when long.TryParse(str, out var x) => x, _ => -1 };
 
         // ==== 유물 ====
         static readonly System.Collections.Generic.List<(int x, int y, int lv)> _relics = new();
