@@ -326,11 +326,11 @@ namespace LastWar.Collector.Lists
             lock (_removed) _removed.Add(it.Kind + ":" + it.Key);
             if (it.Kind == MapKind.Relic && _prefs != null)   // 유물은 앱을 껐다 켜도 유지
             {
-                var s0 = _prefs.GetStringSet("relic_removed", null);
+                var stored = _prefs.GetStringSet("relic_removed", null);
                 // A new set is built from the stored one so the stored set itself is not changed
                 // in place before saving. Only the bare Key, "x:y", is written, and Init adds the
                 // prefix back.
-                var s = s0 != null ? new System.Collections.Generic.HashSet<string>(s0) : new System.Collections.Generic.HashSet<string>();
+                var s = stored != null ? new System.Collections.Generic.HashSet<string>(stored) : new System.Collections.Generic.HashSet<string>();
                 s.Add(it.Key);
                 _prefs.Edit().PutStringSet("relic_removed", s).Apply();
             }
@@ -448,16 +448,16 @@ namespace LastWar.Collector.Lists
                     // passed to EndMs unconverted.
                     var end = Pb.Long(data, 3);
                     // Example: server 12 with position key 123456 gives 12123456.
-                    var malKey = (long)srv * 1000000 + key.Value;   // 서버별로 따로 본다 — 다른 서버 동숫자가 한 항목으로 묶이는 버그 방지
-                    if (IsRemoved(MapKind.Mission, malKey.ToString())) continue;
+                    var mapKey = (long)srv * 1000000 + key.Value;   // 서버별로 따로 본다 — 다른 서버 동숫자가 한 항목으로 묶이는 버그 방지
+                    if (IsRemoved(MapKind.Mission, mapKey.ToString())) continue;
                     // Re-sending the same mission overwrites the entry and refreshes WhenMs, which
                     // keeps it from expiring while it stays in view.
-                    _missions[malKey] = new MapItem
+                    _missions[mapKey] = new MapItem
                     {
                         Kind = MapKind.Mission, Server = srv,
                         X = (int)(key.Value % 1000), Y = (int)(key.Value / 1000),
                         Level = lv, EndMs = end,
-                        WhenMs = now, Key = malKey.ToString()
+                        WhenMs = now, Key = mapKey.ToString()
                     };
                 }
             }
@@ -490,13 +490,13 @@ namespace LastWar.Collector.Lists
                     // Negative cfgs are rejected before dividing, because integer division would
                     // otherwise map values such as -60300 to -603.
                     if (cfg == null || cfg < 0 || cfg / 100 != GhostCfgPrefix) continue;
-                    var malGKey = (long)srv * 1000000 + key.Value; if (IsRemoved(MapKind.Ghost, malGKey.ToString())) continue;
-                    _ghosts[malGKey] = new MapItem
+                    var mapKey = (long)srv * 1000000 + key.Value; if (IsRemoved(MapKind.Ghost, mapKey.ToString())) continue;
+                    _ghosts[mapKey] = new MapItem
                     {
                         Kind = MapKind.Ghost, Server = srv,
                         X = (int)(key.Value % 1000), Y = (int)(key.Value / 1000),
                         Info = GhostCat(cfg.Value), EndMs = Pb.Long(d, 3),    // Info=분류명(드론부품 등)
-                        WhenMs = now, Key = malGKey.ToString()
+                        WhenMs = now, Key = mapKey.ToString()
                     };
                 }
             }
@@ -518,7 +518,7 @@ namespace LastWar.Collector.Lists
             {
                 if (!(g is IDictionary<string, object> grp)) continue;
                 var sid = Get(grp, "serverId");
-                int mSrv = sid != null ? (int)AsLong(sid) : 0;
+                int srv = sid != null ? (int)AsLong(sid) : 0;
                 if (!(Get(grp, "points") is List<object> pts)) continue;
                 foreach (var p in pts)
                 {
@@ -531,7 +531,7 @@ namespace LastWar.Collector.Lists
                     if (Pb.Long(m, 2) != 6) continue;                    // 보호막 type = 6
                     if (!(Pb.Obj(m, 3) is Dictionary<int, List<object>> data)) continue;
                     var expire = Pb.Long(data, 11) ?? -1;                // 14=이름, 15=연맹 약칭, 11=만료시각(초)
-                    var mapKey = (long)mSrv * 1000000 + key;
+                    var mapKey = (long)srv * 1000000 + key;
                     // An expired or missing expiry removes any entry already stored for that tile
                     // before the suppression check, so stale shields vanish even if they were
                     // skipped.
@@ -545,7 +545,7 @@ namespace LastWar.Collector.Lists
                     var tag = owner.Length > 0 ? "[" + owner + "]" + name : name;
                     _shields[mapKey] = new MapItem
                     {
-                        Kind = MapKind.Shield, Server = mSrv,
+                        Kind = MapKind.Shield, Server = srv,
                         X = (int)(key % 1000), Y = (int)(key / 1000),
                         Info = tag, EndMs = expire * 1000,
                         WhenMs = now, Key = ks
@@ -562,10 +562,10 @@ namespace LastWar.Collector.Lists
             foreach (var g in groups)
             {
                 if (!(g is IDictionary<string, object> grp)) continue;
-                var sid = Get(grp, "serverId"); int mapSrv = sid != null ? (int)AsLong(sid) : 0;
+                var sid = Get(grp, "serverId"); int srv = sid != null ? (int)AsLong(sid) : 0;
                 // Tiles are skipped only when both our server and the packet's server are known
                 // and they differ. If either is 0, everything is kept.
-                if (mine > 0 && mapSrv > 0 && mapSrv != mine) continue;   // 현재 서버만 — 다른 서버 타일 무시
+                if (mine > 0 && srv > 0 && srv != mine) continue;   // 현재 서버만 — 다른 서버 타일 무시
                 if (!(Get(grp, "points") is List<object> pts)) continue;
                 foreach (var p in pts)
                 {
@@ -591,7 +591,7 @@ namespace LastWar.Collector.Lists
                     if (IsRemoved(MapKind.Resource, ks)) continue;
                     _resources[key] = new MapItem
                     {
-                        Kind = MapKind.Resource, Server = mapSrv,
+                        Kind = MapKind.Resource, Server = srv,
                         X = (int)(key % 1000), Y = (int)(key / 1000),
                         Level = lv, Info = cat is >= 0 and < 3 ? ResName[cat] : "자원",
                         WhenMs = now, Key = ks
@@ -646,7 +646,7 @@ namespace LastWar.Collector.Lists
             var seen = new HashSet<long>();   // 로드 패킷에 포함된 좌표(정리용)
             int mnX = int.MaxValue, mnY = int.MaxValue, mxX = int.MinValue, mxY = int.MinValue;
             bool anyPt = false;
-            foreach (var (msSrv, m) in found)
+            foreach (var (srv, m) in found)
             {
                 var cfg = AsLong(Get(m, "monsterId"));
                 var tp = Get(m, "targetPos");
@@ -656,7 +656,7 @@ namespace LastWar.Collector.Lists
                 if (target <= 0) { var sp = Get(m, "startPos"); if (sp != null) target = AsLong(sp); }
                 if (target <= 0) continue;
                 // 다른 서버의 좀비 패킷 무시 — serverId가 0(해석 실패)이면 필터 생략
-                if (mine > 0 && msSrv > 0 && msSrv != mine) continue;
+                if (mine > 0 && srv > 0 && srv != mine) continue;
                 // The box and seen set include every march that passes the server filter, not just
                 // monsters, so any march on a tile marks that tile as covered.
                 if (mapLoad) { int lx = (int)(target % 1000), ly = (int)(target / 1000);
@@ -666,29 +666,28 @@ namespace LastWar.Collector.Lists
                 if (mapLoad) seen.Add(target);
                 // Example: monsterId 1031010 passes and gets Level (1031010 - 1031000) * 5 = 50.
                 if (!(cfg >= 1031000 && cfg <= 1039999)) continue;        // 몹 단계 1031~1039
-                var mTrackKey = $"m{cfg}_{target}";
-                if (IsRemoved(MapKind.Zombie, mTrackKey)) continue;
+                var zombieKey = $"m{cfg}_{target}";
+                if (IsRemoved(MapKind.Zombie, zombieKey)) continue;
                 // 보호 중이면 맵에 잡지 않고 기존도 뺀다
-                { var ip = Get(m, "isProtected"); if ((ip is bool bb ? bb : false)) { _zombies.TryRemove(mTrackKey, out _); continue; } }
+                if (Get(m, "isProtected") is true) { _zombies.TryRemove(zombieKey, out _); continue; }
                 var owner = Get(m, "ownerName") as string ?? "";
                 var alAbbr = Get(m, "allianceAbbr") as string ?? "";
                 // Info always starts with "공격가능", followed by "[abbr]owner" or just the owner when
                 // those fields are present.
                 var tag = "공격가능" + (alAbbr.Length > 0 ? " · [" + alAbbr + "]" + owner : (owner.Length > 0 ? " · " + owner : ""));
-                _zombies[mTrackKey] = new MapItem
+                _zombies[zombieKey] = new MapItem
                 {
-                    Kind = MapKind.Zombie, Server = msSrv,
+                    Kind = MapKind.Zombie, Server = srv,
                     X = (int)(target % 1000), Y = (int)(target / 1000),
                     Level = (int)((cfg - 1031000) * 5),
-                    Info = tag, WhenMs = now, Key = mTrackKey
+                    Info = tag, WhenMs = now, Key = zombieKey
                 };
             }
             // 로드 패킷 = 받은 범위 안에서 사라진 좀비(처치·보호) 정리
             if (mapLoad && anyPt)
                 foreach (var (k, item) in _zombies.ToArray())
                 {
-                    var mm = item;
-                    if (mm.X >= mnX && mm.X <= mxX && mm.Y >= mnY && mm.Y <= mxY && !seen.Contains((long)mm.Y * 1000 + mm.X))
+                    if (item.X >= mnX && item.X <= mxX && item.Y >= mnY && item.Y <= mxY && !seen.Contains((long)item.Y * 1000 + item.X))
                         _zombies.TryRemove(k, out _);
                 }
         }
@@ -703,7 +702,7 @@ namespace LastWar.Collector.Lists
             {
                 var sidv = Get(d, "serverId");
                 if (sidv != null) { int sv = (int)AsLong(sidv); if (sv > 0) srv = sv; }
-                else { var srvv = Get(d, "server"); if (srvv != null) { int sv2 = (int)AsLong(srvv); if (sv2 > 0) srv = sv2; } }
+                else { var srvv = Get(d, "server"); if (srvv != null) { int sv = (int)AsLong(srvv); if (sv > 0) srv = sv; } }
                 // A monster dictionary is still searched recursively, so monster objects nested
                 // inside it are collected too.
                 if (d.ContainsKey("monsterId")) outp.Add((srv, d));
