@@ -206,7 +206,7 @@ namespace LastWar.Collector.Lists
             _bubble.Elevation = Dp(6);
             _bubble.LayoutParameters = new LinearLayout.LayoutParams(Dp(56), Dp(56));
             _bubbleText = new TextView(_ctx!) { Text = "🎯", TextSize = 22 };
-            _bubbleText.LayoutParameters = new FrameLayout.LayoutParams(-1, -1)
+            _bubbleText.LayoutParameters = new FrameLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.MatchParent)
             { Gravity = GravityFlags.Center };
             _bubbleText.Gravity = GravityFlags.Center;
             _bubble.AddView(_bubbleText);
@@ -219,7 +219,7 @@ namespace LastWar.Collector.Lists
             _badge.SetPadding(Dp(5), Dp(1), Dp(5), Dp(1));
             var bb = new GradientDrawable();
             bb.SetShape(ShapeType.Oval);
-            bb.SetColor(Color.Argb(255, 0xEC, 0x5C, 0x5C));
+            bb.SetColor(OvRed);
             bb.SetStroke(Dp(1), Color.Argb(255, 14, 20, 40));
             _badge.Background = bb;
             _badge.Visibility = ViewStates.Gone;
@@ -238,8 +238,7 @@ namespace LastWar.Collector.Lists
             _panel.SetPadding(Dp(14), Dp(13), Dp(14), Dp(13));
             _panel.Elevation = Dp(8);
             // Base panel width of 304dp; ApplyStyle rewrites it from the width setting.
-            var plp = new LinearLayout.LayoutParams(Dp(304), ViewGroup.LayoutParams.WrapContent);
-            _panel.LayoutParameters = plp;
+            _panel.LayoutParameters = new LinearLayout.LayoutParams(Dp(304), ViewGroup.LayoutParams.WrapContent);
 
             // 머리: 도우미 / 제목 .. ⚙ 설정 ⌄ 접기
             var head = new LinearLayout(_ctx!) { Orientation = Orientation.Horizontal };
@@ -300,7 +299,7 @@ namespace LastWar.Collector.Lists
             // 목록 스크롤(고정 높이, 크기 적용에서 재조정)
             var scroll = new ScrollView(_ctx!);
             // Full panel width and a base height of 240dp; ApplyStyle rescales the height.
-            scroll.LayoutParameters = new LinearLayout.LayoutParams(-1, Dp(240));
+            scroll.LayoutParameters = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, Dp(240));
             _scroll = scroll;
             _listBox = new LinearLayout(_ctx!) { Orientation = Orientation.Vertical };
             scroll.AddView(_listBox);
@@ -381,7 +380,7 @@ namespace LastWar.Collector.Lists
             s.Progress = Math.Clamp(prog, 0, max);
             s.ProgressTintList = ColorStateList.ValueOf(Color.Argb(255, 0x4e, 0x8d, 0xff));
             s.ThumbTintList = ColorStateList.ValueOf(Color.Argb(255, 0x9b, 0x6b, 0xff));
-            s.LayoutParameters = new LinearLayout.LayoutParams(-1, ViewGroup.LayoutParams.WrapContent);
+            s.LayoutParameters = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.WrapContent);
             return s;
         }
 
@@ -664,11 +663,11 @@ namespace LastWar.Collector.Lists
         }
 
         /// <summary>
-        /// 1,200,000 ms is 20 minutes. Items with no end time, a non-positive end time, or an end
-        /// already past also count as imminent.
+        /// Imminent means at most ImminentMin minutes left. Items with no end time, a non-positive end
+        /// time, or an end already past also count as imminent.
         /// </summary>
         static bool Imminent(long? endMs) =>
-            endMs is not { } e || e <= 0 || e - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() <= 1200000;
+            endMs is not { } e || e <= 0 || e - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() <= ImminentMin * 60_000;
 
         /// <summary>
         /// Missing or non-positive end times rank at long.MaxValue, so they sort last; items
@@ -724,8 +723,8 @@ namespace LastWar.Collector.Lists
                 // under-a-minute text is amber.
                 var tv = new TextView(_ctx!) { Text = remain == "만료" ? "완료" : remain.Replace(" 남음", ""), TextSize = 12 };
                 tv.SetTypeface(null, TypefaceStyle.Bold);
-                bool soon = remain == "만료";
-                tv.SetTextColor(soon ? OvRed : IsSoon(it.EndMs) ? OvAmber : Color.White);
+                bool expired = remain == "만료";
+                tv.SetTextColor(expired ? OvRed : IsSoon(it.EndMs) ? OvAmber : Color.White);
                 var tlp = new LinearLayout.LayoutParams(
                     ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.WrapContent);
                 tlp.LeftMargin = Dp(6);
