@@ -74,7 +74,7 @@ public sealed class MapListActivity : Android.App.Activity
         var title = new TextView(this) { Text = Loc.T("mlTitle"), TextSize = 20 };
         title.SetTextColor(TextPri);
         title.SetTypeface(null, Android.Graphics.TypefaceStyle.Bold);
-        head.AddView(title, new LinearLayout.LayoutParams(0, -2, 1f));
+        head.AddView(title, new LinearLayout.LayoutParams(0, ViewGroup.LayoutParams.WrapContent, 1f));
         var clear = new TextView(this) { Text = Loc.T("mlClear"), TextSize = 13 };
         clear.SetTextColor(Red);
         clear.SetPadding(Dp(12), Dp(7), Dp(12), Dp(7));
@@ -99,8 +99,7 @@ public sealed class MapListActivity : Android.App.Activity
         _subRow = new LinearLayout(this) { Orientation = Orientation.Horizontal };
         _subScroll = new HorizontalScrollView(this) { HorizontalScrollBarEnabled = false };
         _subScroll.AddView(_subRow);
-        var subLp = new LinearLayout.LayoutParams(-1, -2) { TopMargin = Dp(6) };
-        root.AddView(_subScroll, subLp);
+        root.AddView(_subScroll, new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.WrapContent) { TopMargin = Dp(6) });
 
         _empty = new TextView(this) { TextSize = 13 };
         _empty.SetTextColor(TextSec);
@@ -110,7 +109,7 @@ public sealed class MapListActivity : Android.App.Activity
         var scroll = new ScrollView(this);
         _listBox = new LinearLayout(this) { Orientation = Orientation.Vertical };
         scroll.AddView(_listBox);
-        root.AddView(scroll, new LinearLayout.LayoutParams(-1, 0, 1f));
+        root.AddView(scroll, new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, 0, 1f));
 
         SetContentView(root);
         LoadPersistedSubs(_kind);
@@ -145,8 +144,7 @@ public sealed class MapListActivity : Android.App.Activity
         if (bold) t.SetTypeface(null, Android.Graphics.TypefaceStyle.Bold);
         t.SetPadding(Dp(7), Dp(2), Dp(7), Dp(2));
         t.Background = Round(bg, 8, stroke);
-        var lp = new LinearLayout.LayoutParams(-2, -2) { LeftMargin = Dp(7) };
-        t.LayoutParameters = lp;
+        t.LayoutParameters = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.WrapContent) { LeftMargin = Dp(7) };
         return t;
     }
 
@@ -154,8 +152,7 @@ public sealed class MapListActivity : Android.App.Activity
     {
         var t = new TextView(this) { Text = KindChipLabel(kind), TextSize = 14 };
         t.SetPadding(Dp(16), Dp(8), Dp(16), Dp(8));
-        var lp = new LinearLayout.LayoutParams(-2, -2) { RightMargin = Dp(8), TopMargin = Dp(4), BottomMargin = Dp(4) };
-        t.LayoutParameters = lp;
+        t.LayoutParameters = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.WrapContent) { RightMargin = Dp(8), TopMargin = Dp(4), BottomMargin = Dp(4) };
         _chips.Add((t, kind));
         PaintChip(t, kind);
         t.Click += (_, _) =>
@@ -207,8 +204,7 @@ public sealed class MapListActivity : Android.App.Activity
         {
             var t = new TextView(this) { Text = o.label, TextSize = 13 };
             t.SetPadding(Dp(14), Dp(6), Dp(14), Dp(6));
-            var lp = new LinearLayout.LayoutParams(-2, -2) { RightMargin = Dp(7), TopMargin = Dp(2), BottomMargin = Dp(2) };
-            t.LayoutParameters = lp;
+            t.LayoutParameters = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.WrapContent) { RightMargin = Dp(7), TopMargin = Dp(2), BottomMargin = Dp(2) };
             _subChips.Add((t, o.key));
             PaintSub(t, o.key);
             var key = o.key;
@@ -311,14 +307,13 @@ public sealed class MapListActivity : Android.App.Activity
     View Row(MapItem it)
     {
         var wrap = new LinearLayout(this) { Orientation = Orientation.Horizontal };
-        var wlp = new LinearLayout.LayoutParams(-1, -2) { TopMargin = Dp(7) };
-        wrap.LayoutParameters = wlp;
+        wrap.LayoutParameters = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.WrapContent) { TopMargin = Dp(7) };
 
         var row = new LinearLayout(this) { Orientation = Orientation.Vertical };
         row.Background = Grad(Surface2, Surface, 13, 0, Line);
         row.Elevation = Dp(2);
         row.SetPadding(Dp(14), Dp(12), Dp(14), Dp(12));
-        row.LayoutParameters = new LinearLayout.LayoutParams(0, -2, 1f);
+        row.LayoutParameters = new LinearLayout.LayoutParams(0, ViewGroup.LayoutParams.WrapContent, 1f);
 
         row.AddView(BuildHeader(it));
         var sub = SubLine(it);
@@ -336,8 +331,7 @@ public sealed class MapListActivity : Android.App.Activity
         del.Background = Round(Red, 12);
         del.SetPadding(Dp(18), 0, Dp(18), 0);
         del.Visibility = _revealed == it.Kind + ":" + it.Key ? ViewStates.Visible : ViewStates.Gone;
-        var dlp = new LinearLayout.LayoutParams(-2, -1) { LeftMargin = Dp(8) };
-        del.LayoutParameters = dlp;
+        del.LayoutParameters = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.MatchParent) { LeftMargin = Dp(8) };
         del.Click += (_, _) => DoDelete(it);
 
         wrap.AddView(row);
@@ -405,12 +399,10 @@ public sealed class MapListActivity : Android.App.Activity
         var coord = new TextView(this) { Text = $"({it.X}, {it.Y})", TextSize = 15 };
         coord.SetTextColor(Accent2);
         coord.SetTypeface(null, Android.Graphics.TypefaceStyle.Bold);
-        var clp = new LinearLayout.LayoutParams(-2, -2) { LeftMargin = Dp(9) };
-        coord.LayoutParameters = clp;
+        coord.LayoutParameters = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.WrapContent) { LeftMargin = Dp(9) };
         h.AddView(coord);
 
-        var sp = new View(this);
-        h.AddView(sp, new LinearLayout.LayoutParams(0, 1, 1f));
+        h.AddView(new View(this), new LinearLayout.LayoutParams(0, 1, 1f));
 
         // 서버 (연회색 뱃지)
         if (it.Server > 0) h.AddView(Badge($"s{it.Server}", TextSec, Color.Argb(255, 30, 40, 62), Line));

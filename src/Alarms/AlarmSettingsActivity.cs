@@ -60,7 +60,7 @@ public sealed class AlarmSettingsActivity : Android.App.Activity
         var content = new LinearLayout(this) { Orientation = Orientation.Vertical };
         content.SetPadding(0, 0, 0, Dp(16));
         scroll.AddView(content);
-        root.AddView(scroll, new LinearLayout.LayoutParams(-1, 0, 1f));
+        root.AddView(scroll, new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, 0, 1f));
 
         // ── 알람 종류 ──
         content.AddView(Header(Loc.T("asAlarmsSec")));
@@ -198,7 +198,7 @@ public sealed class AlarmSettingsActivity : Android.App.Activity
         s.Progress = Math.Clamp(prog, 0, max);
         s.ProgressTintList = Android.Content.Res.ColorStateList.ValueOf(Accent);
         s.ThumbTintList = Android.Content.Res.ColorStateList.ValueOf(Violet);
-        s.LayoutParameters = new LinearLayout.LayoutParams(-1, -2) { TopMargin = Dp(2) };
+        s.LayoutParameters = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.WrapContent) { TopMargin = Dp(2) };
         // 코드에서 바꾼 값은 저장하지 않는다
         s.ProgressChanged += (_, e) => { if (e.FromUser) onUser(e.Progress); };
         return s;
@@ -220,7 +220,7 @@ public sealed class AlarmSettingsActivity : Android.App.Activity
         t.SetTextColor(primary ? Color.White : TextPri);
         t.SetPadding(Dp(14), Dp(7), Dp(14), Dp(7));
         t.Background = primary ? Grad(Accent, AccentD, 16, 1) : Round(Surface2, 16, Line);
-        t.LayoutParameters = new LinearLayout.LayoutParams(-2, -2) { RightMargin = Dp(8) };
+        t.LayoutParameters = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.WrapContent) { RightMargin = Dp(8) };
         return t;
     }
 
@@ -247,7 +247,7 @@ public sealed class AlarmSettingsActivity : Android.App.Activity
         c.Background = Grad(Surface2, Surface, 13, 0, Line);
         c.Elevation = Dp(2);
         c.SetPadding(Dp(14), Dp(12), Dp(14), Dp(12));
-        c.LayoutParameters = new LinearLayout.LayoutParams(-1, -2) { TopMargin = Dp(8) };
+        c.LayoutParameters = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.WrapContent) { TopMargin = Dp(8) };
         return c;
     }
 

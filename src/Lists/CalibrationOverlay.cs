@@ -100,7 +100,7 @@ namespace LastWar.Collector.Lists
             // The ✛ fills the window and sits above the caption, so it takes every touch.
             var mark = new TextView(_ctx!) { Text = "✛", TextSize = 30, Gravity = GravityFlags.Center };
             mark.SetTextColor(Color.Argb(255, 236, 92, 92));
-            mark.LayoutParameters = new FrameLayout.LayoutParams(-1, -1);
+            mark.LayoutParameters = new FrameLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.MatchParent);
             root.AddView(mark);
 
             var lp = Params(size, size);
