@@ -27,7 +27,7 @@ using System.Text;
 
 namespace LastWar.Collector;
 
-// 앱 화면 (디자인 시스템 v1).
+// 앱 화면.
 // 로그인·수집 시작/정지·지도·오버레이·자동이동·보정·알림 메뉴를 Android View 로 그린다. ActionBar 는 숨기고
 // 헤더 카드가 앱 제목·상태를 맡는다.
 // 진단 로그 카드는 Dev.IsDev 때만 보인다.
@@ -71,9 +71,9 @@ public sealed class MainActivity : Activity
     View _dot;
     TextView? _selfProfile;  // 상태 카드 프로필 행(Dev.ProfileLine 이 있을 때만 표시)
     Button _toggle;
-    // 진단 로그는 관리자(Dev)에게만 보이게(v23).
+    // 진단 로그는 관리자(Dev)에게만 보이게.
     LinearLayout? _logSection;
-    const bool ShowLogToAll = false; // (v27) 엔드유저에게는 진단 로그 UI 를 보이지 않는다.
+    const bool ShowLogToAll = false; // 엔드유저에게는 진단 로그 UI 를 보이지 않는다.
 
     // 메뉴 항목(부제·pill 은 RefreshNavs 가 갱신)
     sealed class Nav { public LinearLayout Root = null!; public TextView Sub = null!; public TextView Pill = null!; }
@@ -115,7 +115,7 @@ public sealed class MainActivity : Activity
     /// </summary>
     int Dp(int v) => (int)(v * Resources!.DisplayMetrics!.Density);
 
-    // ─── UI 팩토리(디자인 시스템 v1) ───
+    // ─── UI 팩토리 ───
     LinearLayout Card()
     {
         // Each card takes the full width with a 12dp top gap, so stacked cards space themselves
@@ -211,9 +211,9 @@ public sealed class MainActivity : Activity
             {
                 // Minutes left become hours and minutes once at or above 60, for example 135 gives
                 // hFmt(2, 15), while 45 gives mFmt(45).
-                var m = (int)left.Value;
-                var left_txt = m >= 60 ? Loc.F("hFmt", m / 60, m % 60) : Loc.F("mFmt", m);
-                SetSub(_authNav, Loc.T("authOnSub")); SetPill(_authNav, Loc.F("authLeftFmt", left_txt), Green);
+                var m = left.Value;
+                var leftText = m >= 60 ? Loc.F("hFmt", m / 60, m % 60) : Loc.F("mFmt", m);
+                SetSub(_authNav, Loc.T("authOnSub")); SetPill(_authNav, Loc.F("authLeftFmt", leftText), Green);
             }
         }
         if (_overlayNav != null)
@@ -826,7 +826,7 @@ public sealed class MainActivity : Activity
     }
 
     // 서비스가 스스로 내려간 경우에도 화면 상태가 맞게 따라감 — 단, 의도적 시작(WasCollecting=true)이면
-    // 시작 유예 시간 동안 Running 이 아직 false 여도 강제 해제하지 않는다(v11.4).
+    // 시작 유예 시간 동안 Running 이 아직 false 여도 강제 해제하지 않는다.
     void SyncCollecting()
     {
         // Example: a start at t=0 with Running still false at t=4000 stays collecting; at t=16000
@@ -972,8 +972,7 @@ public sealed class MainActivity : Activity
     void ToggleOverlay()
     {
         if (!GateOk()) return;
-        bool wasOn = AlarmPrefs.OverlayOn;
-        bool on = !wasOn;
+        bool on = !AlarmPrefs.OverlayOn;
         if (on && !Android.Provider.Settings.CanDrawOverlays(this))
         {
             // 다른 앱 위에 표시 권한이 없으면 켜짐으로 저장만 하고 설정 화면을 안내한다
