@@ -18,7 +18,7 @@ internal static class Pb
                 int len = (int)Varint(b, ref i);
                 if (len < 0 || i + len > b.Length) break;
                 var s = new byte[len]; Array.Copy(b, i, s, 0, len); i += len;
-                val = LooksText(s) ? (object)Encoding.UTF8.GetString(s) : Parse(s);
+                val = LooksText(s) ? Encoding.UTF8.GetString(s) : Parse(s);
             }
             else if (wt == 5) { i += 4; val = "i32"; }
             else if (wt == 1) { i += 8; val = "i64"; }
@@ -40,7 +40,7 @@ internal static class Pb
     {
         if (b.Length == 0) return false;
         foreach (var c in b) if (c < 0x20 && c != 0x09) return false;
-        try { var _ = Encoding.UTF8.GetString(b); return true; } catch { return false; }
+        try { _ = Encoding.UTF8.GetString(b); return true; } catch { return false; }
     }
 
     public static long? Long(Dictionary<int, List<object>> f, int k) =>
