@@ -1,4 +1,4 @@
-// Alerts job (treasure, gift, shield → notification, live log, sound), relic spots from the shipped asset, the alert settings screen and the list clear dialog.
+// Alerts (treasure, gift, shield → notification, live log, sound), relic spots from the shipped asset, the alert settings screen and the list clear dialog.
 using System.Reflection;
 using Android.App;
 using Android.Content;

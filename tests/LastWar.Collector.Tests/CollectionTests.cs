@@ -1,4 +1,4 @@
-// Collection job: SOCKS5 relay (CONNECT with the s2c tap, UDP ASSOCIATE), SFS2X framing, the collector engine and the VPN service's start paths.
+// Collection: SOCKS5 relay (CONNECT with the s2c tap, UDP ASSOCIATE), SFS2X framing, the collector engine and the VPN service's start paths.
 using System.Net;
 using System.Net.Sockets;
 using System.Globalization;
