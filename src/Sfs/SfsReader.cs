@@ -143,8 +143,8 @@ namespace LastWar.Collector.Sfs
                 // the guard repeats that rule.
                 case System.Collections.IEnumerable e when v is not string:
                     sb.Append('[');
-                    bool f2 = true;
-                    foreach (var x in e) { if (!f2) sb.Append(','); f2 = false; Write(sb, x, ind, d + 1); }
+                    bool firstItem = true;
+                    foreach (var x in e) { if (!firstItem) sb.Append(','); firstItem = false; Write(sb, x, ind, d + 1); }
                     sb.Append(']');
                     break;
                 // Numbers are written in the invariant culture, whatever the device's language.

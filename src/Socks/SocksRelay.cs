@@ -147,11 +147,11 @@ public sealed class SocksRelay {
             // A fresh decoder per connection keeps stream state separate; only the
             // server-to-client direction is fed to it.
             var tapDecoder = new Sfs2xStreamDecoder(CollectorEngine.Emit);
-            var t1 = Pump(cs, dconn, null);
-            var t2 = Pump(dconn, cs, tapDecoder);
+            var c2s = Pump(cs, dconn, null);
+            var s2c = Pump(dconn, cs, tapDecoder);
             // As soon as either direction ends, the handler leaves and the finally block closes
             // both sockets, which ends the other pump.
-            await Task.WhenAny(t1, t2);
+            await Task.WhenAny(c2s, s2c);
         } catch (Exception e) { Android.Util.Log.Debug("LWCollector", $"relay end: {e.Message}"); }
         finally {
             try { client.Close(); } catch { }
